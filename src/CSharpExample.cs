@@ -71,10 +71,10 @@ class CSharpExample {
 					// 1970.01.02 00:00.
 					DateTime dt_time = new DateTime( 1970, 1, 1 ).AddSeconds( rates.time );
 					Console.WriteLine( "Time: {0:yyyy.MM.dd HH:mm}", dt_time );
-					Console.WriteLine( "Open: " + rates.open.ToString(inv) );
-					Console.WriteLine( "High: " + rates.high.ToString(inv) );
-					Console.WriteLine( "Low: " + rates.low.ToString(inv) );
-					Console.WriteLine( "Close: " + rates.close.ToString(inv) );
+					Console.WriteLine( "Open: " + rates.open.ToString("F", inv) );
+					Console.WriteLine( "High: " + rates.high.ToString("F", inv) );
+					Console.WriteLine( "Low: " + rates.low.ToString("F", inv) );
+					Console.WriteLine( "Close: " + rates.close.ToString("F", inv) );
 					Console.WriteLine( "Volume: {0}", rates.volume );
 					Console.WriteLine( "Spread: {0}", rates.spread );
 				}
