@@ -119,9 +119,10 @@ static class HCC
 		/// </summary>
 		public HCC_RATES_SEPARATOR separator;
 		/// <summary>
-		/// Arrays in a sequential struct are not marshalled inline by default, so this field does
-		/// not carry bytes in place inside the struct.
+		/// ByValArray carries the array's 8 bytes in place inside the struct (null or exactly 8
+		/// bytes); custom_length tells how many are used.
 		/// </summary>
+		[MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
 		public byte[] custom_separator;
 		public byte custom_length;
 		/// <summary>

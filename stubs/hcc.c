@@ -16,6 +16,11 @@ static const char *messages[] = { "Success", "Invalid file handle", "Cannot open
 
 #pragma pack(push, 1)
 typedef struct { uint32_t time; double open, high, low, close; uint32_t volume, spread; } Rates;
+typedef struct {
+	int32_t separator;      /* kept with the options; nothing here reads the separator fields */
+	uint8_t custom_separator[8], custom_length;
+	int32_t fast_parse, halt_corrupt, ignore_corrupt;
+} Options;
 #pragma pack(pop)
 
 typedef struct hst {
@@ -26,6 +31,7 @@ typedef struct hst {
 	size_t size;            /* of one record: 60 in version 401, 44 in 400 */
 	uint32_t count;         /* records in the file */
 	unsigned char *raw;     /* the records as the file holds them */
+	Options options;
 	Rates *history;         /* the loaded history, NULL before the first load */
 	uint32_t history_count, history_period;
 } Hst;
@@ -98,9 +104,19 @@ static uint32_t build(const Hst *f, uint32_t period, uint32_t start, uint32_t ho
 		return E_PERIOD;
 	Rates *b = malloc((f->count + 1) * sizeof *b);
 	uint64_t span = (uint64_t)period * 60;
-	uint32_t made = 0;
+	uint32_t made = 0, kept = 0, last_time = 0;
 	for (uint32_t i = 0; i < f->count; i++) {
 		Rates x = record(f, i);
+		if (!f->options.fast_parse && (x.low > x.high || x.open < x.low || x.open > x.high
+				|| x.close < x.low || x.close > x.high || (kept && x.time <= last_time))) {
+			if (f->options.halt_corrupt) {
+				free(b);
+				return E_CORRUPT;
+			}
+			if (f->options.ignore_corrupt)
+				continue;
+		}
+		kept = 1, last_time = x.time;
 		uint32_t time = x.time - x.time % span;
 		if (made && b[made - 1].time == time) {
 			Rates *last = &b[made - 1];
@@ -193,6 +209,14 @@ uint32_t HCCGetPrecision(uint32_t file, uint32_t *precision) {
 	if (!f)
 		return E_HANDLE;
 	*precision = f->digits;
+	return OK;
+}
+
+uint32_t HCCSetParsingOptions(uint32_t file, Options options) {
+	Hst *f = find(file);
+	if (!f)
+		return E_HANDLE;
+	f->options = options;
 	return OK;
 }
 

@@ -105,6 +105,26 @@ public class HccTests
 	}
 
 	[Fact]
+	public void ParsingOptionsKeepLeaveOutOrHaltOnACorruptRecord()
+	{
+		var bars = Minutes.Select(b => (double[])b.Clone()).ToArray();
+		(bars[3][2], bars[3][3]) = (bars[3][3], bars[3][2]); // low above high
+		bars[5][0] = bars[3][0]; // earlier than the record before it
+		uint file = Open(Hst(401, 1, bars));
+		(uint, uint) Load() => (HCC.HCCLoadHistory(file, 1, 0, 10, out uint count), count);
+		void Set(bool fast, bool halt, bool ignore) => Assert.Equal(0u, HCC.HCCSetParsingOptions(file,
+			new HCC.HCCParsingOptions { fast_parse = fast, halt_corrupt = halt, ignore_corrupt = ignore }));
+
+		Assert.Equal((0u, 7u), Load());
+		Set(false, false, true);
+		Assert.Equal((0u, 5u), Load());
+		Set(false, true, true);
+		Assert.Equal(8u, Load().Item1);
+		Set(true, true, false);
+		Assert.Equal((0u, 7u), Load());
+	}
+
+	[Fact]
 	public void ErrorPaths()
 	{
 		uint file = Open(Hst(401, 5, Minutes));
