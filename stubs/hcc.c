@@ -32,6 +32,8 @@ typedef struct hst {
 	uint32_t count;         /* records in the file */
 	unsigned char *raw;     /* the records as the file holds them */
 	Options options;
+	Rates *pending;         /* in a transaction: the replacements, where `replaced` is set */
+	unsigned char *replaced;
 	Rates *history;         /* the loaded history, NULL before the first load */
 	uint32_t history_count, history_period;
 } Hst;
@@ -96,6 +98,24 @@ static Rates record(const Hst *f, uint32_t index) {
 		x.volume = v[4], x.spread = 0;
 	}
 	return x;
+}
+
+/* Writes rates over record `index` in the file's own layout; 401 keeps its real_volume. */
+static void put_record(Hst *f, uint32_t index, const Rates *x) {
+	unsigned char *r = f->raw + index * f->size;
+	if (f->version == 401) {
+		int64_t time = x->time, volume = x->volume;
+		int32_t spread = x->spread;
+		memcpy(r, &time, 8);
+		memcpy(r + 8, &x->open, 32);
+		memcpy(r + 40, &volume, 8);
+		memcpy(r + 48, &spread, 4);
+	} else {
+		int32_t time = x->time;
+		double v[5] = { x->open, x->low, x->high, x->close, x->volume };
+		memcpy(r, &time, 4);
+		memcpy(r + 4, v, 40);
+	}
 }
 
 /* The file's records grouped into bars of `period` minutes, from bar `start` on, at most how_many. */
@@ -190,6 +210,8 @@ uint32_t HCCCloseFile(uint32_t file) {
 			free(f->path);
 			free(f->raw);
 			free(f->history);
+			free(f->pending);
+			free(f->replaced);
 			free(f);
 			return OK;
 		}
@@ -290,4 +312,53 @@ uint32_t HCCGetRatesInteger(uint32_t file, uint32_t index, int32_t prop, uint32_
 	if (!rc)
 		*value = (uint32_t)v;
 	return rc;
+}
+
+uint32_t HCCBeginTransaction(uint32_t file) {
+	Hst *f = find(file);
+	if (!f)
+		return E_HANDLE;
+	free(f->pending);
+	free(f->replaced);
+	f->pending = malloc((f->count + 1) * sizeof *f->pending);
+	f->replaced = calloc(f->count + 1, 1);
+	return OK;
+}
+
+uint32_t HCCUpdateRates(uint32_t file, uint32_t index, Rates rates) {
+	Hst *f = find(file);
+	if (!f)
+		return E_HANDLE;
+	if (!f->replaced)
+		return E_NOTRANS;
+	if (index >= f->count)
+		return E_INDEX;
+	f->pending[index] = rates;
+	f->replaced[index] = 1;
+	return OK;
+}
+
+uint32_t HCCCommitTransaction(uint32_t file, uint32_t *updated_count) {
+	Hst *f = find(file);
+	if (!f)
+		return E_HANDLE;
+	if (!f->replaced)
+		return E_NOTRANS;
+	FILE *out = fopen(f->path, "r+b");
+	if (!out)
+		return E_WRITE;
+	uint32_t updated = 0;
+	for (uint32_t i = 0; i < f->count; i++)
+		if (f->replaced[i]) {
+			put_record(f, i, &f->pending[i]);
+			fseek(out, HEADER_SIZE + (long)(i * f->size), SEEK_SET);
+			fwrite(f->raw + i * f->size, f->size, 1, out);
+			updated++;
+		}
+	free(f->pending);
+	free(f->replaced);
+	f->pending = NULL;
+	f->replaced = NULL;
+	*updated_count = updated;
+	return fclose(out) ? E_WRITE : OK;
 }

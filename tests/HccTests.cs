@@ -40,6 +40,9 @@ public class HccTests
 		return path;
 	}
 
+	/// Compared field by field: equality of the packed struct itself faults on arm64.
+	static object Fields(HCC.HCCRates r) => (r.time, r.open, r.high, r.low, r.close, r.volume, r.spread);
+
 	static uint Open(string path)
 	{
 		Assert.Equal(0u, HCC.HCCOpenFile(path, out uint file));
@@ -89,8 +92,7 @@ public class HccTests
 		Assert.Equal(0u, HCC.HCCLoadHistory(file, (uint)HCC.HCC_TIMEFRAME.M5, 0, 1, out uint count));
 		Assert.Equal(1u, count);
 		Assert.Equal(0u, HCC.HCCGetRates(file, 0, out HCC.HCCRates bar));
-		Assert.Equal((Jan2, Minutes[0][1], Minutes[2][2], Minutes[0][3], Minutes[4][4], 60u, version == 401 ? 4u : 0u),
-			(bar.time, bar.open, bar.high, bar.low, bar.close, bar.volume, bar.spread));
+		Assert.Equal((Jan2, Minutes[0][1], Minutes[2][2], Minutes[0][3], Minutes[4][4], 60u, version == 401 ? 4u : 0u), Fields(bar));
 
 		Assert.Equal(0u, HCC.HCCLoadHistory(file, 5, 1, 9, out count));
 		Assert.Equal(0u, HCC.HCCGetHistoryLength(file, out uint length));
@@ -122,6 +124,40 @@ public class HccTests
 		Assert.Equal(8u, Load().Item1);
 		Set(true, true, false);
 		Assert.Equal((0u, 7u), Load());
+	}
+
+	[Theory]
+	[InlineData(400)]
+	[InlineData(401)]
+	public void TransactionReplacesBarsInTheFile(int version)
+	{
+		string path = Hst(version, 1, Minutes);
+		long size = new FileInfo(path).Length;
+		uint file = Open(path);
+		var bar = new HCC.HCCRates { time = Jan2 + 60, open = 1.3, high = 1.4, low = 1.25, close = 1.35, volume = 99,
+			spread = version == 401 ? 3u : 0u };
+		Assert.Equal(9u, HCC.HCCUpdateRates(file, 1, bar));
+		Assert.Equal(0u, HCC.HCCLoadHistory(file, 1, 0, 10, out _));
+		Assert.Equal(0u, HCC.HCCBeginTransaction(file));
+		Assert.Equal(0u, HCC.HCCUpdateRates(file, 1, new HCC.HCCRates()));
+		Assert.Equal(0u, HCC.HCCUpdateRates(file, 1, bar));
+		Assert.Equal(5u, HCC.HCCUpdateRates(file, 7, bar));
+		Assert.Equal(0u, HCC.HCCCommitTransaction(file, out uint updated));
+		Assert.Equal(1u, updated);
+		Assert.Equal(9u, HCC.HCCCommitTransaction(file, out _));
+		Assert.Equal(0u, HCC.HCCGetRates(file, 1, out HCC.HCCRates read));
+		Assert.Equal(Minutes[1][1], read.open); // loaded before the commit
+		Assert.Equal(0u, HCC.HCCCloseFile(file));
+
+		file = Open(path);
+		Assert.Equal(0u, HCC.HCCLoadHistory(file, 1, 0, 10, out _));
+		Assert.Equal(0u, HCC.HCCGetRates(file, 1, out read));
+		Assert.Equal(Fields(bar), Fields(read));
+		Assert.Equal(0u, HCC.HCCGetRates(file, 2, out read));
+		Assert.Equal(Minutes[2][4], read.close);
+		Assert.Equal(size, new FileInfo(path).Length);
+		if (version == 401)
+			Assert.Equal(7L, BitConverter.ToInt64(File.ReadAllBytes(path), 148 + 60 + 52)); // real_volume
 	}
 
 	[Fact]
