@@ -5,6 +5,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <time.h>
 
 enum { OK, E_HANDLE, E_OPEN, E_FORMAT, E_NOHIST, E_INDEX, E_PERIOD, E_PROP, E_CORRUPT, E_NOTRANS, E_WRITE };
 
@@ -361,4 +362,71 @@ uint32_t HCCCommitTransaction(uint32_t file, uint32_t *updated_count) {
 	f->replaced = NULL;
 	*updated_count = updated;
 	return fclose(out) ? E_WRITE : OK;
+}
+
+/* One CSV line a bar: symbol, period, date, time, open, high, low, close, volume, spread. */
+static uint32_t write_csv(const Hst *f, const Rates *bars, uint32_t n, uint32_t period, const uint16_t *csv_path,
+		const uint16_t *sep, const uint16_t *decim, uint32_t *export_count) {
+	char *path = utf8(csv_path), *s = utf8(sep), *d = utf8(decim);
+	FILE *out = fopen(path, "wb");
+	for (uint32_t i = 0; out && i < n; i++) {
+		time_t time = bars[i].time;
+		struct tm tm;
+		char date[32], hours[16];
+		gmtime_r(&time, &tm);
+		strftime(date, sizeof date, "%Y.%m.%d", &tm);
+		strftime(hours, sizeof hours, "%H:%M", &tm);
+		fprintf(out, "%s%s%u%s%s%s%s", f->symbol, s, period, s, date, s, hours);
+		double prices[] = { bars[i].open, bars[i].high, bars[i].low, bars[i].close };
+		for (int k = 0; k < 4; k++) {
+			char number[400];
+			int length = snprintf(number, sizeof number, "%.*f", f->digits, prices[k]);
+			int point = strspn(number, "-0123456789");
+			fprintf(out, "%s%.*s%s%s", s, point, number, point < length ? d : "", point < length ? number + point + 1 : "");
+		}
+		fprintf(out, "%s%u%s%u\n", s, bars[i].volume, s, bars[i].spread);
+	}
+	uint32_t rc = out && !fclose(out) ? OK : E_WRITE;
+	if (!rc)
+		*export_count = n;
+	free(path);
+	free(s);
+	free(d);
+	return rc;
+}
+
+uint32_t HCCExportHistoryCSV(uint32_t file, const uint16_t *csv_path, const uint16_t *sep, const uint16_t *decim,
+		uint16_t language, uint32_t start, uint32_t how_many, uint32_t *export_count) {
+	uint32_t rc;
+	Hst *f = loaded(file, &rc);
+	if (rc)
+		return rc;
+	if (start > f->history_count)
+		start = f->history_count;
+	uint32_t n = f->history_count - start < how_many ? f->history_count - start : how_many;
+	return write_csv(f, f->history + start, n, f->history_period, csv_path, sep, decim, export_count);
+}
+
+uint32_t HCCExportCSV(uint32_t file, const uint16_t *csv_path, const uint16_t *sep, const uint16_t *decim,
+		uint16_t language, uint32_t period, uint32_t start, uint32_t how_many, uint32_t *export_count) {
+	Hst *f = find(file);
+	if (!f)
+		return E_HANDLE;
+	Rates *bars;
+	uint32_t n, rc = build(f, period, start, how_many, &bars, &n);
+	if (rc)
+		return rc;
+	rc = write_csv(f, bars, n, period, csv_path, sep, decim, export_count);
+	free(bars);
+	return rc;
+}
+
+uint32_t HCC2CSV(const uint16_t *hcc_path, const uint16_t *csv_path, const uint16_t *sep, const uint16_t *decim,
+		uint16_t language, uint32_t period, uint32_t start, uint32_t how_many, uint32_t *export_count) {
+	uint32_t file, rc = HCCOpenFile(hcc_path, &file);
+	if (rc)
+		return rc;
+	rc = HCCExportCSV(file, csv_path, sep, decim, language, period, start, how_many, export_count);
+	HCCCloseFile(file);
+	return rc;
 }

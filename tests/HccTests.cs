@@ -161,6 +161,30 @@ public class HccTests
 	}
 
 	[Fact]
+	public void ExportsBarsToCsv()
+	{
+		string path = Hst(401, 1, Minutes), csv = Path.ChangeExtension(path, "csv");
+		const string bar5 = "EURUSD;5;2018.01.02;00:05;1,20200;1,20400;1,19900;1,20050;31;6\n";
+		uint file = Open(path);
+		Assert.Equal(0u, HCC.HCCLoadHistory(file, 1, 5, 10, out _));
+
+		Assert.Equal(0u, HCC.HCCExportHistoryCSV(file, csv, ";", ",", 0, 1, 5, out uint lines));
+		Assert.Equal(1u, lines);
+		Assert.Equal("EURUSD;1;2018.01.02;00:06;1,20000;1,20200;1,19900;1,20050;16;6\n", File.ReadAllText(csv));
+
+		Assert.Equal(0u, HCC.HCCExportCSV(file, csv, ";", ",", 0, 5, 0, 10, out lines));
+		Assert.Equal(2u, lines);
+		Assert.Equal("EURUSD;5;2018.01.02;00:00;1,20000;1,20400;1,19900;1,20150;60;4\n" + bar5, File.ReadAllText(csv));
+		Assert.Equal(0u, HCC.HCCGetHistoryLength(file, out uint length));
+		Assert.Equal(2u, length);
+		Assert.Equal(10u, HCC.HCCExportCSV(file, "/no/such/folder/x.csv", ";", ",", 0, 5, 0, 10, out _));
+		Assert.Equal(0u, HCC.HCCCloseFile(file));
+
+		Assert.Equal(0u, HCC.HCC2CSV(path, csv, ";", ",", 0, 5, 1, 1, out lines));
+		Assert.Equal((1u, bar5), (lines, File.ReadAllText(csv)));
+	}
+
+	[Fact]
 	public void ErrorPaths()
 	{
 		uint file = Open(Hst(401, 5, Minutes));
