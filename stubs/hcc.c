@@ -119,6 +119,13 @@ static void put_record(Hst *f, uint32_t index, const Rates *x) {
 	}
 }
 
+/* How many of `total` bars lie from `start` on, at most how_many; a start past the end becomes the end. */
+static uint32_t part(uint32_t total, uint32_t *start, uint32_t how_many) {
+	if (*start > total)
+		*start = total;
+	return total - *start < how_many ? total - *start : how_many;
+}
+
 /* The file's records grouped into bars of `period` minutes, from bar `start` on, at most how_many. */
 static uint32_t build(const Hst *f, uint32_t period, uint32_t start, uint32_t how_many, Rates **bars, uint32_t *n) {
 	if (!period || !f->period || period % f->period)
@@ -151,9 +158,7 @@ static uint32_t build(const Hst *f, uint32_t period, uint32_t start, uint32_t ho
 			b[made++].time = time;
 		}
 	}
-	if (start > made)
-		start = made;
-	*n = made - start < how_many ? made - start : how_many;
+	*n = part(made, &start, how_many);
 	memmove(b, b + start, *n * sizeof *b);
 	*bars = b;
 	return OK;
@@ -401,9 +406,7 @@ uint32_t HCCExportHistoryCSV(uint32_t file, const uint16_t *csv_path, const uint
 	Hst *f = loaded(file, &rc);
 	if (rc)
 		return rc;
-	if (start > f->history_count)
-		start = f->history_count;
-	uint32_t n = f->history_count - start < how_many ? f->history_count - start : how_many;
+	uint32_t n = part(f->history_count, &start, how_many);
 	return write_csv(f, f->history + start, n, f->history_period, csv_path, sep, decim, export_count);
 }
 
