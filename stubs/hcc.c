@@ -296,7 +296,7 @@ uint32_t HCCGetRates(uint32_t file, uint32_t index, Rates *rates) {
 }
 
 /* prop is an HCC_RATES_PROPERTY: time, open, high, low, close, volume, spread. */
-static uint32_t property(uint32_t file, uint32_t index, int32_t prop, double *value) {
+uint32_t HCCGetRatesDouble(uint32_t file, uint32_t index, int32_t prop, double *value) {
 	Rates x;
 	uint32_t rc = HCCGetRates(file, index, &x);
 	if (!rc && (prop < 0 || prop > 6))
@@ -308,13 +308,9 @@ static uint32_t property(uint32_t file, uint32_t index, int32_t prop, double *va
 	return rc;
 }
 
-uint32_t HCCGetRatesDouble(uint32_t file, uint32_t index, int32_t prop, double *value) {
-	return property(file, index, prop, value);
-}
-
 uint32_t HCCGetRatesInteger(uint32_t file, uint32_t index, int32_t prop, uint32_t *value) {
 	double v;
-	uint32_t rc = property(file, index, prop, &v);
+	uint32_t rc = HCCGetRatesDouble(file, index, prop, &v);
 	if (!rc)
 		*value = (uint32_t)v;
 	return rc;
