@@ -23,9 +23,9 @@ class CSharpExample {
 			
 			Console.WriteLine( "\nFile: {0}", args[0] );
 			
-			// The symbol buffer starts at 10 characters; the native call writes the name into this
-			// StringBuilder.
-			StringBuilder symbol = new StringBuilder( 10 );
+			// The symbol buffer holds the 12 characters an HST symbol may have; the native call writes
+			// the name into this StringBuilder.
+			StringBuilder symbol = new StringBuilder( 12 );
 			rc = HCC.HCCGetSymbol( file, symbol );
 			if( !CheckHCCError( rc ) )
 				return 1;
