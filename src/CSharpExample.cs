@@ -111,9 +111,9 @@ class CSharpExample {
 			StringBuilder buf = new StringBuilder( 128 );
 			string text = "HCC Error ({0})";
 			
-			// The library text is appended only when the lookup itself returns 0; otherwise just
-			// the numeric code is shown.
-			if( 0 == HCC.HCCGetErrorMessage( rc, 0, buf ) )
+			// The library text is appended only when the lookup itself returns HCC_SUCCESS; otherwise
+			// just the numeric code is shown.
+			if( HCC.HCC_SUCCESS == HCC.HCCGetErrorMessage( rc, 0, buf ) )
 				text += ": " + buf;
 				
 			Console.WriteLine( text, rc );
